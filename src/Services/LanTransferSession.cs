@@ -330,4 +330,34 @@ namespace CysaLin.Services
             public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
     }
+
+    internal sealed class LanTransferFile
+    {
+        public string Id { get; set; }
+        public string SourcePath { get; set; }
+        public string RelativePath { get; set; }
+        public long Length { get; set; }
+    }
+
+    internal sealed class LanTransferProgress : EventArgs
+    {
+        public string FileName { get; set; }
+        public long CompletedBytes { get; set; }
+        public long TotalBytes { get; set; }
+    }
+
+    internal sealed class LanTransferManifest
+    {
+        public string SenderName { get; set; }
+        public int FileCount { get; set; }
+        public long TotalBytes { get; set; }
+        public List<LanTransferManifestItem> Files { get; set; } = new List<LanTransferManifestItem>();
+    }
+
+    internal sealed class LanTransferManifestItem
+    {
+        public string Id { get; set; }
+        public string RelativePath { get; set; }
+        public long Length { get; set; }
+    }
 }

@@ -293,4 +293,24 @@ namespace CysaLin.Services
             }
         }
     }
+
+    /// <summary>
+    /// Pages Start to End, both 1-based and inclusive.
+    /// </summary>
+    internal sealed class PdfPageRange
+    {
+        public int Start { get; set; }
+        public int End { get; set; }
+
+        public PdfPageRange Clone()
+        {
+            return new PdfPageRange { Start = Start, End = End };
+        }
+    }
+
+    internal sealed class PdfMergeSource
+    {
+        public string Path { get; set; }
+        public List<PdfPageRange> Ranges { get; set; } = new List<PdfPageRange>();
+    }
 }
