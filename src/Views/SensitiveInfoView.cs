@@ -456,13 +456,13 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		List<SensitiveFileItem> selected = items.Where(item => item.Selected).ToList();
 		if (selected.Count == 0)
 		{
-			MessageBox.Show("请选择文件。", "GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			MessageBox.Show("请选择文件。", "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			return;
 		}
 		SensitiveInfoCategory categories = SelectedCategories();
 		if (categories == SensitiveInfoCategory.None)
 		{
-			MessageBox.Show("请选择要去除的信息。", "GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			MessageBox.Show("请选择要去除的信息。", "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			return;
 		}
 		// The path typed in the field wins over the default, even when it differs from the
@@ -470,7 +470,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		string outputDirectory = output?.Value ?? string.Empty;
 		if (string.IsNullOrWhiteSpace(outputDirectory))
 		{
-			MessageBox.Show("请选择清理副本的保存位置。", "GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			MessageBox.Show("请选择清理副本的保存位置。", "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			return;
 		}
 
@@ -484,7 +484,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		}
 		catch (Exception exception)
 		{
-			MessageBox.Show(exception.Message, "GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show(exception.Message, "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			// The finally block still clears busy and rebuilds before this return takes effect.
 			return;
 		}
@@ -497,10 +497,10 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		if (result is null)
 			return;
 		if (result.Errors.Count == 0)
-			MessageBox.Show($"已生成 {result.SuccessCount} 个清理副本，原文件未修改。", "GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			MessageBox.Show($"已生成 {result.SuccessCount} 个清理副本，原文件未修改。", "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
 		else
 			MessageBox.Show($"已处理 {result.SuccessCount} 个文件，{result.Errors.Count} 个失败。\r\n\r\n{string.Join("\r\n", result.Errors.Take(6))}",
-				"GALVIREX", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				"小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		// The folder is opened only when at least one copy was written, even if some files failed.
 		if (result.OutputFiles.Count > 0 && settings.OpenFolderAfterCompletion)
 			OpenFolder(outputDirectory);
