@@ -33,6 +33,7 @@ namespace CysaLin.Views
         private readonly List<string> audios = new List<string>();
         private readonly Dictionary<string, MediaInfo> probed = new Dictionary<string, MediaInfo>(StringComparer.OrdinalIgnoreCase);
         private readonly ResourceCardList inputList;
+        private readonly Control filesCard;
         private readonly DropZone videoZone;
         private readonly DropZone audioZone;
         private readonly ChoiceStrip choice;
@@ -79,7 +80,7 @@ namespace CysaLin.Views
                 UiLayout.AddRow(page, audioZone, new Padding(0, 0, 0, 14));
             }
 
-            var filesCard = UiFactory.Card(18);
+            filesCard = UiFactory.Card(18);
             var filesStack = UiFactory.Stack(Theme.Surface);
             UiLayout.AddRow(filesStack, UiFactory.SectionHeader("文件信息"), new Padding(0, 0, 0, 12));
             inputList = new ResourceCardList { Dock = DockStyle.Top };
@@ -196,6 +197,7 @@ namespace CysaLin.Views
                 CanRemove = true
             }));
             inputList.Height = inputList.PreferredViewportHeight(1, 5);
+            filesCard.Visible = videos.Count + audios.Count > 0;
             startButton.Enabled = !busy && videos.Count >= (kind == ToolKind.VideoMerge ? 2 : 1) && (kind != ToolKind.AudioVideoMerge || audios.Count == 1);
             LayoutPage();
         }
