@@ -10,7 +10,7 @@ namespace CysaLin.Services
     /// </summary>
     internal sealed class AppSettings
     {
-        private static readonly string SettingsDirectory = Path.Combine(
+        internal static readonly string SettingsDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SampleDeveloper", "CysaLin");
         private static readonly string SettingsPath = Path.Combine(SettingsDirectory, "settings.json");
