@@ -495,7 +495,7 @@ namespace CysaLin.Services
             if (!string.IsNullOrWhiteSpace(value)) item.Entries.Add(Entry(name, value.Trim(), category));
         }
         private static string FormatDate(DateTime value) { return value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.CurrentCulture); }
-        private static string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             // Example: 1,572,864 bytes is 1.5 MB; 1023 bytes stays "1023 B".
             if (bytes >= 1 << 30) return (bytes / 1024.0 / 1024 / 1024).ToString("0.00") + " GB";
