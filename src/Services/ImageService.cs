@@ -26,15 +26,15 @@ namespace CysaLin.Services
         }
 
         /// <summary>
-        /// Scales to fit within maxWidth × maxHeight, keeping the aspect ratio; a limit of 0 or
-        /// less means no limit on that side.
+        /// Scales down to fit within maxWidth × maxHeight, keeping the aspect ratio; a picture that
+        /// already fits keeps its size. A limit of 0 or less means no limit on that side.
         /// </summary>
         public static void Resize(string source, string output, int maxWidth, int maxHeight)
         {
             if (maxWidth <= 0 && maxHeight <= 0) throw new ArgumentException("请填写宽度或高度。");
             using (var image = Load(source, output))
             {
-                double scale = Math.Min(maxWidth > 0 ? (double)maxWidth / image.Width : double.MaxValue, maxHeight > 0 ? (double)maxHeight / image.Height : double.MaxValue);
+                double scale = Math.Min(1, Math.Min(maxWidth > 0 ? (double)maxWidth / image.Width : double.MaxValue, maxHeight > 0 ? (double)maxHeight / image.Height : double.MaxValue));
                 int width = Math.Max(1, (int)Math.Round(image.Width * scale)), height = Math.Max(1, (int)Math.Round(image.Height * scale));
                 using (var resized = new Bitmap(width, height, PixelFormat.Format32bppArgb))
                 {
@@ -119,14 +119,15 @@ namespace CysaLin.Services
         }
 
         /// <summary>
-        /// JPEG and BMP have no transparency: transparent parts become white instead of black.
+        /// JPEG, BMP and GIF (no partial transparency here) are drawn on white, so transparent parts
+        /// don't turn black.
         /// </summary>
         private static Bitmap Flatten(Image image, ImageOutputFormat format)
         {
             var copy = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
             using (var graphics = Graphics.FromImage(copy))
             {
-                if (format == ImageOutputFormat.Jpeg || format == ImageOutputFormat.Bmp) graphics.Clear(Color.White);
+                if (format == ImageOutputFormat.Jpeg || format == ImageOutputFormat.Bmp || format == ImageOutputFormat.Gif) graphics.Clear(Color.White);
                 graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
             }
             return copy;
@@ -148,9 +149,10 @@ namespace CysaLin.Services
         }
 
         /// <summary>
-        /// An 8-bit palette copy: the image's own colours when there are at most 256 of them,
-        /// otherwise the nearest of a fixed 6×7×6 colour cube. Mostly transparent pixels take the
-        /// one transparent entry.
+        /// An 8-bit palette copy: the image's own colours when there are fewer than 256 of them,
+        /// otherwise the nearest of its 255 most frequent colours, counted with the low three bits
+        /// of each channel dropped and each taken as the average of its pixels. Mostly transparent
+        /// pixels take the one transparent entry.
         /// </summary>
         private static Bitmap ToPalette(Bitmap source)
         {
@@ -166,9 +168,19 @@ namespace CysaLin.Services
                 colors = distinct;
             else
             {
-                colors = new List<int>();
-                for (int r = 0; r < 6; r++) for (int g = 0; g < 7; g++) for (int b = 0; b < 6; b++)
-                    colors.Add(Color.FromArgb(r * 51, g * 255 / 6, b * 51).ToArgb());
+                var buckets = new Dictionary<int, long[]>();
+                foreach (var pixel in pixels)
+                {
+                    int key = Opaque(pixel);
+                    if (key == 0) continue;
+                    if (!buckets.TryGetValue(key & 0xF8F8F8, out var sum)) buckets[key & 0xF8F8F8] = sum = new long[4];
+                    sum[0] += (key >> 16) & 255;
+                    sum[1] += (key >> 8) & 255;
+                    sum[2] += key & 255;
+                    sum[3]++;
+                }
+                colors = buckets.Values.OrderByDescending(sum => sum[3]).Take(255)
+                    .Select(sum => Color.FromArgb((int)(sum[0] / sum[3]), (int)(sum[1] / sum[3]), (int)(sum[2] / sum[3])).ToArgb()).ToList();
             }
             int transparent = colors.Count;
             colors.Add(Color.Transparent.ToArgb());

@@ -39,9 +39,11 @@ namespace CysaLin.Tests
 
             ImageService.Resize(source, Out("宽图.png"), 200, 200);
             ImageService.Resize(source, Out("只限高.png"), 0, 60);
+            ImageService.Resize(source, Out("小图.png"), 1920, 1080);
 
             using (var image = Image.FromFile(Out("宽图.png"))) Assert.Equal(new Size(200, 150), image.Size);
             using (var image = Image.FromFile(Out("只限高.png"))) Assert.Equal(new Size(80, 60), image.Size);
+            using (var image = Image.FromFile(Out("小图.png"))) Assert.Equal(new Size(400, 300), image.Size);
             Assert.Throws<ArgumentException>(() => ImageService.Resize(source, Out("无.png"), 0, 0));
         }
 
@@ -66,13 +68,36 @@ namespace CysaLin.Tests
         {
             var jpeg = Picture("照片.jpg", ImageFormat.Jpeg);
             var png = Picture("截图.png", ImageFormat.Png);
+            // A flat background under shapes with smooth edges and a gradient: far more than 256 colours.
+            var flat = Path.Combine(folder, "纯色底.png");
+            using (var bitmap = new Bitmap(400, 300))
+            {
+                using (var graphics = Graphics.FromImage(bitmap))
+                using (var gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 250, 400, 50), Color.Black, Color.Orange, 0f))
+                {
+                    graphics.Clear(Color.FromArgb(0xE8, 0xE8, 0xFF));
+                    graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                    graphics.FillRectangle(Brushes.Red, 20, 20, 120, 80);
+                    graphics.FillEllipse(Brushes.Blue, 200, 40, 150, 150);
+                    graphics.FillRectangle(gradient, 0, 250, 400, 50);
+                }
+                bitmap.Save(flat, ImageFormat.Png);
+            }
 
             ImageService.Compress(jpeg, Out("照片.jpg"), 50);
             ImageService.Compress(png, Out("截图.png"), 50);
+            ImageService.Compress(flat, Out("纯色底.png"), 50);
 
             Assert.True(new FileInfo(Out("照片.jpg")).Length < new FileInfo(jpeg).Length);
             Assert.True(new FileInfo(Out("截图.png")).Length < new FileInfo(png).Length);
             using (var image = Image.FromFile(Out("截图.png"))) Assert.Equal(PixelFormat.Format8bppIndexed, image.PixelFormat);
+            using (var image = new Bitmap(Out("纯色底.png")))
+            {
+                var background = image.GetPixel(5, 5);
+                Assert.InRange(background.R, 0xE8 - 4, 0xE8 + 4);
+                Assert.InRange(background.G, 0xE8 - 4, 0xE8 + 4);
+                Assert.InRange(background.B, 0xFF - 4, 0xFF);
+            }
         }
 
         [Fact]
