@@ -48,11 +48,13 @@ namespace CysaLin.Services
         }
 
         /// <summary>
-        /// The picture of the video with the sound of the audio file, as long as the shorter.
+        /// The picture of the video with the sound of the audio file, as long as the shorter. The
+        /// sound is encoded as Opus for WebM, which holds no AAC, and as AAC otherwise.
         /// </summary>
         public static MediaJob AudioVideoMerge(string video, string audio, string output)
         {
-            return Job("音视频合并", Common + "-i " + Quote(video) + " -i " + Quote(audio) + " -map 0:v:0 -map 1:a:0 -c:v copy -c:a aac -b:a 192k -shortest " + Quote(output), output, video);
+            string codec = string.Equals(Path.GetExtension(output), ".webm", StringComparison.OrdinalIgnoreCase) ? "libopus" : "aac";
+            return Job("音视频合并", Common + "-i " + Quote(video) + " -i " + Quote(audio) + " -map 0:v:0 -map 1:a:0 -c:v copy -c:a " + codec + " -b:a 192k -shortest " + Quote(output), output, video);
         }
 
         /// <summary>

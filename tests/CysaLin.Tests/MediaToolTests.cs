@@ -87,11 +87,17 @@ namespace CysaLin.Tests
         {
             var silent = Make("画面.mp4", "-f lavfi -i testsrc=duration={d}:size=320x240:rate=25 -pix_fmt yuv420p");
             var sound = Make("声音.m4a", "-f lavfi -i sine=duration={d}");
+            // WebM holds no AAC: its sound is encoded as Opus.
+            var webm = Make("画面.webm", "-f lavfi -i testsrc=duration={d}:size=160x120:rate=25 -f lavfi -i sine=duration={d} -c:v libvpx-vp9 -deadline realtime -c:a libopus");
+            var mp3 = Make("声音.mp3", "-f lavfi -i sine=duration={d}");
 
             var info = await Run(MediaJobFactory.AudioVideoMerge(silent, sound, Path.Combine(folder, "合并.mp4")));
+            var webmInfo = await Run(MediaJobFactory.AudioVideoMerge(webm, mp3, Path.Combine(folder, "合并.webm")));
 
             Assert.True(info.HasVideo && info.HasAudio);
             Assert.InRange(info.Duration.TotalSeconds, 2.8, 3.2);
+            Assert.True(webmInfo.HasVideo && webmInfo.HasAudio);
+            Assert.InRange(webmInfo.Duration.TotalSeconds, 2.8, 3.2);
         }
 
         [Fact]
