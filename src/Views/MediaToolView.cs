@@ -155,6 +155,7 @@ namespace CysaLin.Views
 
         /// <summary>
         /// A tool that takes one file of a kind replaces it; VideoMerge appends in the order added.
+        /// A replaced video sets the output folder again; VideoMerge keeps its first video's.
         /// </summary>
         private async Task AddAsync(List<string> target, IEnumerable<string> paths, string[] extensions, bool append)
         {
@@ -163,8 +164,7 @@ namespace CysaLin.Views
             if (accepted.Count == 0) return;
             if (!append) target.Clear();
             target.AddRange(accepted.Where(path => !target.Contains(path, StringComparer.OrdinalIgnoreCase)).Take(append ? int.MaxValue : 1));
-            bool first = string.IsNullOrWhiteSpace(output.Value);
-            if (first) output.Value = settings.ResolveOutputDirectory(videos.Concat(audios).FirstOrDefault());
+            if (string.IsNullOrWhiteSpace(output.Value) || target == videos && !append) output.Value = settings.ResolveOutputDirectory(videos.Concat(audios).FirstOrDefault());
             if (choice != null && kind == ToolKind.Remux && videos.Count > 0) choice.SelectedIndex = FileTypePolicy.DefaultVideoOutputIndex(videos[0]);
             RefreshInputs();
             if (!ffmpeg.IsAvailable) return;
@@ -235,19 +235,24 @@ namespace CysaLin.Views
 
             SetBusy(true);
             JobResult result;
+            bool ended = false;
             using (cancellation = new CancellationTokenSource())
             {
                 var progress = new Progress<JobProgress>(value =>
                 {
+                    // Reports still queued when the run has ended change nothing.
+                    if (ended) return;
                     progressBar.Value = Math.Max(0, Math.Min(100, value.Percent));
                     progressLabel.Text = value.Stage + "  " + value.Percent + "%";
                 });
                 result = await ffmpeg.RunAsync(job, progress, cancellation.Token);
+                ended = true;
             }
             cancellation = null;
             SetBusy(false);
             if (result.Success)
             {
+                progressBar.Value = 100;
                 progressLabel.ForeColor = Theme.Success;
                 progressLabel.Text = "已完成，用时 " + FormatTime(result.Elapsed);
                 MessageBox.Show("处理完成，输出文件：\r\n" + string.Join("\r\n", result.OutputFiles), "小L工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
