@@ -18,7 +18,7 @@ namespace CysaLin.Services
         private const string Protocol = "LLTB1";
         private readonly IReadOnlyList<LanTransferFile> files;
         private readonly Dictionary<string, LanTransferFile> fileMap;
-        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+        private CancellationTokenSource cancellation = new CancellationTokenSource();
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
         private TcpListener server;
         private UdpClient discovery;
@@ -56,6 +56,8 @@ namespace CysaLin.Services
                 // the discovery port instead of sharing it.
                 discovery.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 discovery.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
+                // Stop cancels the token for good, so a start after a stop or a failed start needs a fresh one.
+                if (cancellation.IsCancellationRequested) cancellation = new CancellationTokenSource();
                 IsRunning = true;
                 _ = Task.Run(() => AcceptLoopAsync(cancellation.Token));
                 _ = Task.Run(() => DiscoveryLoopAsync(cancellation.Token));

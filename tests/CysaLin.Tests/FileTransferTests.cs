@@ -96,7 +96,7 @@ namespace CysaLin.Tests
         }
 
         [Fact]
-        public void ASecondSessionCannotStartWhileTheFirstHoldsThePort()
+        public void ASecondSessionCannotStartWhileTheFirstHoldsThePortButCanOnceItIsFree()
         {
             var file = Path.Combine(TestSupport.NewFolder(), "a.txt");
             File.WriteAllText(file, "a");
@@ -106,6 +106,11 @@ namespace CysaLin.Tests
                 first.Start();
                 Assert.ThrowsAny<SocketException>(() => second.Start());
                 Assert.False(second.IsRunning);
+
+                // Once the port is free, the session that failed starts and answers.
+                first.Dispose();
+                second.Start();
+                Assert.Equal(second.Code, Probe(second.Code)[2]);
             }
         }
     }
