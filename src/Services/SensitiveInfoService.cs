@@ -93,6 +93,8 @@ namespace CysaLin.Services
                     // The copy never overwrites; UniqueOutputPath chose a free name, and a race
                     // that takes it lands in Errors.
                     File.Copy(item.Path, outputPath, false);
+                    // A read-only source passes that attribute to its copy, which must be rewritten.
+                    File.SetAttributes(outputPath, File.GetAttributes(outputPath) & ~FileAttributes.ReadOnly);
                     RemoveOne(outputPath, categories);
                     result.SuccessCount++;
                     result.OutputFiles.Add(outputPath);

@@ -28,6 +28,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 	private Label? summary;
 	private UiButton? removeButton;
 	private PathField? output;
+	private string chosenOutput = string.Empty;
 	/// <summary>
 	/// Time is left off by default, so timestamps are kept unless the user turns that category on.
 	/// </summary>
@@ -311,8 +312,10 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		{
 			PickFolder = true,
 			Dock = DockStyle.Top,
-			Value = items.Count == 0 ? string.Empty : settings.ResolveOutputDirectory(items[0].Path)
+			// A folder the user put in the field outlives the rebuilds; an empty field takes the default.
+			Value = items.Count == 0 ? string.Empty : chosenOutput.Length > 0 ? chosenOutput : settings.ResolveOutputDirectory(items[0].Path)
 		};
+		output.ValueChanged += (_, _) => chosenOutput = output!.Value;
 		card.Controls.Add(UiFactory.FieldBlock("清理副本保存到", output, Theme.Surface));
 		return card;
 	}
@@ -341,6 +344,8 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		};
 		clear.Click += (_, _) =>
 		{
+			if (busy)
+				return;
 			items.Clear();
 			activeItem = null;
 			RebuildWorkspace();

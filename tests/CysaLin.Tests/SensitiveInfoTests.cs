@@ -4,9 +4,14 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using CysaLin.Services;
+using CysaLin.UI;
+using CysaLin.Views;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
@@ -89,6 +94,7 @@ namespace CysaLin.Tests
             var folder = TestSupport.NewFolder();
             var output = Path.Combine(folder, "out");
             var sources = new[] { Docx(folder), JpegWithArtist(folder, "Wang Wu"), Pdf(folder) };
+            File.SetAttributes(sources[0], FileAttributes.ReadOnly);
             var sourceBytes = sources.Select(File.ReadAllBytes).ToList();
             var items = sources.Select(SensitiveInfoService.Inspect).ToList();
             Assert.All(items, item => Assert.Null(item.Error));
@@ -111,6 +117,31 @@ namespace CysaLin.Tests
             Assert.Contains(cleaned[0].Entries, entry => entry.Name == "文档创建时间");
             Assert.Contains(cleaned[2].Entries, entry => entry.Value == "计划书");
             Assert.Equal(new[] { "报告_已清理.docx", "照片_已清理.jpg", "文档_已清理.pdf" }, result.OutputFiles.Select(Path.GetFileName));
+            // The copy of the read-only source can be rewritten.
+            Assert.False(File.GetAttributes(result.OutputFiles[0]).HasFlag(FileAttributes.ReadOnly));
+        }
+
+        [Fact]
+        public void TheFolderTypedOnThePageStaysWhenMoreFilesAreAdded()
+        {
+            var folder = TestSupport.NewFolder();
+            var chosen = TestSupport.NewFolder();
+            using (var view = new SensitiveInfoView(new AppSettings()))
+            {
+                // As a drop does; the page finishes its work through the message loop.
+                void Add(string path)
+                {
+                    var adding = (Task)typeof(SensitiveInfoView).GetMethod("AddPathsAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { new[] { path } });
+                    while (!adding.IsCompleted) Application.DoEvents();
+                }
+                Add(Docx(folder));
+                Assert.Equal(folder, TestSupport.Find<PathField>(view).Single().Value);
+                TestSupport.SetText(TestSupport.Find<PathField>(view).Single(), chosen);
+
+                Add(Pdf(folder));
+
+                Assert.Equal(chosen, TestSupport.Find<PathField>(view).Single().Value);
+            }
         }
 
         [Fact]
