@@ -505,13 +505,13 @@ namespace CysaLin.Services
             {
                 return "无法写入输出位置。请关闭正在占用输出文件的程序，或选择其他文件夹。";
             }
-            if (lower.Contains("concat") || lower.Contains("non-monotonous dts") || lower.Contains("parameters do not match"))
-            {
-                return "这些视频的编码参数不一致，无法快速合并。请选择“兼容合并”后重试。";
-            }
             if (lower.Contains("no space left on device"))
             {
                 return "磁盘剩余空间不足，请清理空间或更换输出位置。";
+            }
+            if (lower.Contains("concat") || lower.Contains("non-monotonous dts") || lower.Contains("parameters do not match"))
+            {
+                return "这些视频的编码参数不一致，无法快速合并。请选择“兼容合并”后重试。";
             }
 
             // Fallback shows at most three lines that mention error or failed, rather than the
