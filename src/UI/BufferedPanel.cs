@@ -485,7 +485,7 @@ namespace CysaLin.UI
             int preferredWidth = Scale(scroll, maxWidth);
             int topGap = Scale(scroll, top);
             // Side margin: 16 DIP below 760, at least 30 DIP from 1160 up, otherwise the given gutter.
-            int compactThreshold = Scale(scroll, 760), wideThreshold = Scale(scroll, 1160);
+            int compactThreshold = Scale(scroll, Theme.CompactBreakpoint), wideThreshold = Scale(scroll, 1160);
             // The band edges are compared in scaled pixels, while bandGutter stays logical and is
             // scaled just below.
             int bandGutter = viewportWidth < compactThreshold ? 16 : viewportWidth >= wideThreshold ? Math.Max(gutter, 30) : gutter;

@@ -196,7 +196,7 @@ namespace CysaLin.UI
                 AutoSize = false,
                 Height = 72,
                 MinimumSize = new Size(0, 72),
-                CornerRadius = 12,
+                CornerRadius = Theme.RadiusMedium,
                 BackColor = Theme.SurfaceMuted,
                 BorderColor = Theme.Border,
                 BorderThickness = 1,
@@ -250,14 +250,14 @@ namespace CysaLin.UI
         /// Rounded, bordered container that sizes to its content and stacks at the top of its
         /// parent; the padding is applied evenly on all four sides.
         /// </summary>
-        public static SurfacePanel Card(int padding = 22)
+        public static SurfacePanel Card(int padding = Theme.StandardCardPadding)
         {
             return new SurfacePanel
             {
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Dock = DockStyle.Top,
-                CornerRadius = 16,
+                CornerRadius = Theme.RadiusLarge,
                 BorderColor = Theme.Border,
                 BorderThickness = 1,
                 Padding = new Padding(padding)

@@ -46,12 +46,11 @@ namespace CysaLin.Views
             card.Controls.Add(stack);
             AddRow(card, new Padding(0, 14, 0, 14));
 
-            const int actionHeight = 46;
             var actionRow = new BufferedTableLayoutPanel
             {
                 AutoSize = false,
-                Height = actionHeight,
-                MinimumSize = new Size(0, actionHeight),
+                Height = Theme.ActionHeight,
+                MinimumSize = new Size(0, Theme.ActionHeight),
                 ColumnCount = 2,
                 RowCount = 1,
                 Dock = DockStyle.Top,
@@ -80,7 +79,7 @@ namespace CysaLin.Views
             DpiChangedAfterParent += (sender, args) => LayoutPage();
             // Content height follows the page's bottom plus a scaled 22-pixel gap, so the last row
             // is not flush with the scroll edge.
-            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
             RefreshAction();
         }
 
@@ -256,9 +255,9 @@ namespace CysaLin.Views
 
         private void LayoutPage()
         {
-            UiLayout.LayoutCenteredPage(scroll, page, 1080, 22, 26);
+            UiLayout.LayoutCenteredPage(scroll, page, Theme.WorkspaceMaxWidth, Theme.PageTop, Theme.PageGutter);
             UiLayout.FitVerticalTable(page, page.Width);
-            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace CysaLin.Views
             scroll.Content.Controls.Add(page);
             Controls.Add(scroll);
             UiLayout.AddRow(page, UiFactory.ToolPageHeader("文件自动分类", (sender, args) => { if (BackRequested != null) BackRequested(this, EventArgs.Empty); }, null), Padding.Empty);
-            var card = UiFactory.Card(22);
+            var card = UiFactory.Card();
             var stack = UiFactory.Stack(Theme.Surface);
             UiLayout.AddRow(stack, UiFactory.SectionHeader("分类方案", null, Theme.Surface), new Padding(0, 0, 0, 20));
             source = new PathField { PickFolder = true, Dock = DockStyle.Top, Value = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
@@ -54,7 +54,7 @@ namespace CysaLin.Views
             ShowPreviewEmptyState();
             scroll.ViewportSizeChanged += (sender, args) => LayoutPage();
             DpiChangedAfterParent += (sender, args) => LayoutPage();
-            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         /// <summary>
@@ -181,9 +181,9 @@ namespace CysaLin.Views
 
         private void LayoutPage()
         {
-            UiLayout.LayoutCenteredPage(scroll, page, 1080, 22, 26);
+            UiLayout.LayoutCenteredPage(scroll, page, Theme.WorkspaceMaxWidth, Theme.PageTop, Theme.PageGutter);
             UiLayout.FitVerticalTable(page, page.Width);
-            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         private static void OpenFolder(string path)

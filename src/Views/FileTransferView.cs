@@ -52,7 +52,7 @@ namespace CysaLin.Views
             };
             UiLayout.AddRow(page, dropZone, new Padding(0, 14, 0, 14));
 
-            codeCard = UiFactory.Card(22);
+            codeCard = UiFactory.Card();
             var codeStack = UiFactory.Stack(Theme.Surface);
             UiLayout.AddRow(codeStack, UiFactory.SectionHeader("在接收设备上输入传输码"), new Padding(0, 0, 0, 8));
             codeLabel = new Label { AutoSize = true, Font = Theme.UiFont(30f, FontStyle.Bold), ForeColor = Theme.Accent, BackColor = Theme.Surface };
@@ -79,7 +79,7 @@ namespace CysaLin.Views
 
             scroll.ViewportSizeChanged += (sender, args) => LayoutPage();
             DpiChangedAfterParent += (sender, args) => LayoutPage();
-            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
             RefreshFiles();
         }
 
@@ -189,9 +189,9 @@ namespace CysaLin.Views
 
         private void LayoutPage()
         {
-            UiLayout.LayoutCenteredPage(scroll, page, 1080, 22, 26);
+            UiLayout.LayoutCenteredPage(scroll, page, Theme.WorkspaceMaxWidth, Theme.PageTop, Theme.PageGutter);
             UiLayout.FitVerticalTable(page, page.Width);
-            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         protected override void Dispose(bool disposing)

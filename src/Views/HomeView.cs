@@ -60,7 +60,7 @@ namespace CysaLin.Views
             DpiChangedAfterParent += (sender, args) => QueueLayout();
             // Keeps the scroll extent at page bottom plus a 22 scaled pixel margin whenever the
             // page height changes outside LayoutPage.
-            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         public void ScrollToSection(string key)
@@ -198,7 +198,7 @@ namespace CysaLin.Views
             // Order matters: the page width is set first, each grid reflows to that width, section
             // heights follow the grid heights, and only then are the page rows and scroll height
             // fitted.
-            UiLayout.LayoutCenteredPage(scroll, page, 1180, 22, 26);
+            UiLayout.LayoutCenteredPage(scroll, page, Theme.PageMaxWidth, Theme.PageTop, Theme.PageGutter);
             page.PerformLayout();
             foreach (var grid in toolGrids)
             {
@@ -209,7 +209,7 @@ namespace CysaLin.Views
                 }
             }
             UiLayout.FitVerticalTable(page, page.Width);
-            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         private void UpdateActiveSection()
@@ -358,8 +358,8 @@ namespace CysaLin.Views
                 {
                     ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F / next));
                 }
-                int tileHeight = UiLayout.Scale(this, 100);
-                int rowGap = UiLayout.Scale(this, 16);
+                int tileHeight = UiLayout.Scale(this, Theme.HomeTileHeight);
+                int rowGap = UiLayout.Scale(this, Theme.HomeGridGap);
                 for (int row = 0; row < RowCount; row++)
                 {
                     int rowHeight = tileHeight + (row < RowCount - 1 ? rowGap : 0);

@@ -130,7 +130,7 @@ namespace CysaLin.Views
 
             scroll.ViewportSizeChanged += (sender, args) => LayoutPage();
             DpiChangedAfterParent += (sender, args) => LayoutPage();
-            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            page.SizeChanged += (sender, args) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
             RefreshFiles();
         }
 
@@ -271,9 +271,9 @@ namespace CysaLin.Views
 
         private void LayoutPage()
         {
-            UiLayout.LayoutCenteredPage(scroll, page, 1080, 22, 26);
+            UiLayout.LayoutCenteredPage(scroll, page, Theme.WorkspaceMaxWidth, Theme.PageTop, Theme.PageGutter);
             UiLayout.FitVerticalTable(page, page.Width);
-            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+            scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
         }
 
         private static void OpenFolder(string path)

@@ -65,7 +65,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		DpiChangedAfterParent += (_, _) => LayoutPage();
 		// Keeps the scroll range in step with the page whenever its auto-sized height changes,
 		// with 22 scaled pixels of space below.
-		page.SizeChanged += (_, _) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+		page.SizeChanged += (_, _) => scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
 		RebuildWorkspace();
 	}
 
@@ -644,12 +644,12 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 
 	private void LayoutPage()
 	{
-		UiLayout.LayoutCenteredPage(scroll, page, 1080, 22, 26);
+		UiLayout.LayoutCenteredPage(scroll, page, Theme.WorkspaceMaxWidth, Theme.PageTop, Theme.PageGutter);
 		// The inner workspace is fitted before the page, so the page measures its child at the new
 		// width.
 		UiLayout.FitVerticalTable(workspace, page.Width);
 		UiLayout.FitVerticalTable(page, page.Width);
-		scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, 22));
+		scroll.SetContentHeight(page.Bottom + UiLayout.Scale(scroll, Theme.PageTop));
 	}
 
 	private static TableLayoutPanel NewStack(Color? background = null)
