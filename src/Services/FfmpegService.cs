@@ -113,8 +113,7 @@ namespace CysaLin.Services
 
             try
             {
-                var startInfo = CreateStartInfo("-hide_banner -version");
-                using (var process = Process.Start(startInfo))
+                using (var process = Process.Start(CreateStartInfo("-hide_banner -version")))
                 {
                     var first = process.StandardOutput.ReadLine() ?? string.Empty;
                     // Only the first stdout line is read; the two-second wait stops a stalled
@@ -145,8 +144,7 @@ namespace CysaLin.Services
                     return "未找到随软件提供的 FFmpeg GPLv3 许可证文件。";
                 }
 
-                const string arguments = "-hide_banner -L";
-                using (var process = Process.Start(CreateStartInfo(arguments)))
+                using (var process = Process.Start(CreateStartInfo("-hide_banner -L")))
                 {
                     // Reads stdout to the end before stderr; with both redirected, a full stderr
                     // pipe could stall the process while stdout is being read.
@@ -349,9 +347,8 @@ namespace CysaLin.Services
 
         private async Task<string> RunProbeProcessAsync(string arguments, CancellationToken token)
         {
-            var startInfo = CreateStartInfo(arguments);
             var stderr = new StringBuilder();
-            using (var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true })
+            using (var process = new Process { StartInfo = CreateStartInfo(arguments), EnableRaisingEvents = true })
             {
                 var completion = new TaskCompletionSource<int>();
                 process.ErrorDataReceived += (sender, args) =>
@@ -390,11 +387,10 @@ namespace CysaLin.Services
             Action<double> progress,
             CancellationToken token)
         {
-            var startInfo = CreateStartInfo(arguments);
             var stderr = new StringBuilder();
             int exitCode;
 
-            using (var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true })
+            using (var process = new Process { StartInfo = CreateStartInfo(arguments), EnableRaisingEvents = true })
             {
                 lock (processSync)
                 {

@@ -30,7 +30,7 @@ namespace CysaLin.Services
                     Path = path,
                     Ranges = new List<PdfPageRange> { new PdfPageRange { Start = 1, End = GetPageCount(path) } }
                 })
-                .ToList<PdfMergeSource>();
+                .ToList();
             return Merge(sources, outputPath);
         }
 
@@ -104,7 +104,7 @@ namespace CysaLin.Services
                 // A document with zero pages gives an empty list and so produces no files.
                 List<PdfPageRange> ranges = Enumerable.Range(1, input.PageCount)
                     .Select(page => new PdfPageRange { Start = page, End = page })
-                    .ToList<PdfPageRange>();
+                    .ToList();
                 return SplitInternal(input, inputPath, outputDirectory, ranges);
             }
         }

@@ -10,7 +10,6 @@ using System.Text;
 using System.Xml.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using PdfDocumentOpenMode = PdfSharp.Pdf.IO.PdfDocumentOpenMode;
 namespace CysaLin.Services
 {
     /// <summary>

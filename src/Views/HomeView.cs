@@ -284,7 +284,7 @@ namespace CysaLin.Views
             /// Public reflow is not forced. It rebuilds only when the column count or the attached
             /// tile set changed.
             /// </summary>
-            public new void Reflow()
+            public void Reflow()
             {
                 Reflow(false);
             }
