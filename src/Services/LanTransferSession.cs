@@ -258,10 +258,10 @@ namespace CysaLin.Services
             var request = new HttpRequest { Target = first[1] };
             for (int i = 1; i < lines.Length; i++)
             {
-                var idx = lines[i].IndexOf(':');
+                var colon = lines[i].IndexOf(':');
                 // A later header with the same name replaces an earlier one, and lines without a
                 // colon, such as the request line, are skipped.
-                if (idx > 0) request.Headers[lines[i].Substring(0, idx).Trim()] = lines[i].Substring(idx + 1).Trim();
+                if (colon > 0) request.Headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
             }
             return request;
         }

@@ -46,8 +46,8 @@ namespace CysaLin.UI
             Control parent = source.Parent;
             while (parent != null)
             {
-                var isolated = parent as ModernScrollHost;
-                if (isolated != null) { isolated.ScrollByWheel(e.Delta); return; }
+                var scrollHost = parent as ModernScrollHost;
+                if (scrollHost != null) { scrollHost.ScrollByWheel(e.Delta); return; }
                 var scrollable = parent as ScrollableControl;
                 // The walk stops at the first auto-scrolling ancestor, which then gets a real
                 // wheel message; a ModernScrollHost found earlier is scrolled directly instead.

@@ -217,7 +217,7 @@ namespace CysaLin.UI
             stack.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 42));
             stack.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
-            var circle = new IconBadge
+            var badge = new IconBadge
             {
                 Text = icon,
                 Size = new Size(34, 34),
@@ -228,7 +228,7 @@ namespace CysaLin.UI
                 CornerRadius = 9,
                 Margin = Padding.Empty
             };
-            stack.Controls.Add(circle, 0, 0);
+            stack.Controls.Add(badge, 0, 0);
 
             var label = new Label
             {

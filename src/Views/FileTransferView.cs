@@ -163,14 +163,14 @@ namespace CysaLin.Views
             {
                 Tag = file,
                 Title = file.RelativePath,
-                Detail = session == null ? file.SourcePath : (sent.TryGetValue(file.RelativePath, out var done) ? "已发送 " + Size(done) + " / " + Size(file.Length) : "等待接收"),
-                TrailingText = Size(file.Length),
+                Detail = session == null ? file.SourcePath : (sent.TryGetValue(file.RelativePath, out var done) ? "已发送 " + FormatSize(done) + " / " + FormatSize(file.Length) : "等待接收"),
+                TrailingText = FormatSize(file.Length),
                 Icon = "\uE8A5",
                 CanRemove = session == null
             }));
             fileList.Height = fileList.PreferredViewportHeight(1, 6);
             long total = files.Sum(file => file.Length);
-            summary.Text = files.Count + " 个文件，共 " + Size(total);
+            summary.Text = files.Count + " 个文件，共 " + FormatSize(total);
             filesCard.Visible = files.Count > 0;
             codeCard.Visible = session != null;
             dropZone.Enabled = session == null;
@@ -178,11 +178,11 @@ namespace CysaLin.Views
             startButton.Text = session == null ? "开始发送" : "停止发送";
             startButton.Tone = session == null ? ButtonTone.Primary : ButtonTone.Danger;
             status.ForeColor = Theme.TextSecondary;
-            status.Text = session == null ? (files.Count == 0 ? "请添加要发送的文件" : "准备就绪") : "正在等待接收… 已发送 " + Size(sent.Values.Sum()) + " / " + Size(total);
+            status.Text = session == null ? (files.Count == 0 ? "请添加要发送的文件" : "准备就绪") : "正在等待接收… 已发送 " + FormatSize(sent.Values.Sum()) + " / " + FormatSize(total);
             LayoutPage();
         }
 
-        private static string Size(long bytes)
+        private static string FormatSize(long bytes)
         {
             return SensitiveInfoService.FormatBytes(bytes);
         }

@@ -113,7 +113,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 			}
 		}
 
-		RefreshGrid();
+		RefreshFileList();
 		RefreshDetails();
 		LayoutPage();
 	}
@@ -532,7 +532,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		return selectedCategories;
 	}
 
-	private void RefreshGrid()
+	private void RefreshFileList()
 	{
 		if (fileList is null || fileList.IsDisposed)
 			return;
@@ -597,7 +597,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		detailsBody.RowStyles.Add(new RowStyle(SizeType.Absolute, UiLayout.Scale(this, 40)));
 		// Every row except the first gets a 1 pixel top margin, which shows as a separator line
 		// between the shaded rows.
-		Padding outerPadding = row == 0 ? Padding.Empty : new Padding(0, 1, 0, 0);
+		Padding rowMargin = row == 0 ? Padding.Empty : new Padding(0, 1, 0, 0);
 		detailsBody.Controls.Add(new Label
 		{
 			Text = name,
@@ -608,7 +608,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 			BackColor = Theme.SurfaceMuted,
 			TextAlign = ContentAlignment.MiddleLeft,
 			Padding = new Padding(10, 0, 8, 0),
-			Margin = outerPadding
+			Margin = rowMargin
 		}, 0, row);
 		detailsBody.Controls.Add(new Label
 		{
@@ -621,7 +621,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 			BackColor = Theme.SurfaceMuted,
 			TextAlign = ContentAlignment.MiddleLeft,
 			Padding = new Padding(10, 0, 10, 0),
-			Margin = outerPadding
+			Margin = rowMargin
 		}, 1, row);
 	}
 

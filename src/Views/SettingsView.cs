@@ -56,8 +56,8 @@ namespace CysaLin.Views
             AddCard("处理完成后", behaviour);
 
             var tools = UiFactory.Stack(Theme.Surface);
-            ffmpegState = Text(string.Empty, 9.5f, FontStyle.Bold, Theme.Text);
-            ffmpegError = Text(string.Empty, 9f, FontStyle.Regular, Theme.Error);
+            ffmpegState = Caption(string.Empty, 9.5f, FontStyle.Bold, Theme.Text);
+            ffmpegError = Caption(string.Empty, 9f, FontStyle.Regular, Theme.Error);
             var executable = new PathField { PickFolder = false, Filter = "ffmpeg.exe|ffmpeg.exe", Value = ffmpeg.IsAvailable ? ffmpeg.ExecutablePath : settings.FfmpegPath };
             var apply = Button("使用此文件", ButtonTone.Primary, () =>
             {
@@ -75,14 +75,14 @@ namespace CysaLin.Views
             AddCard("FFmpeg", tools);
 
             var temporary = UiFactory.Stack(Theme.Surface);
-            temporarySize = Text(string.Empty, 9.5f, FontStyle.Regular, Theme.TextSecondary);
+            temporarySize = Caption(string.Empty, 9.5f, FontStyle.Regular, Theme.TextSecondary);
             UiLayout.AddRow(temporary, temporarySize, new Padding(0, 0, 0, 12));
             UiLayout.AddRow(temporary, Row(Button("清理", ButtonTone.Secondary, ClearTemporary)), Padding.Empty);
             AddCard("临时文件", temporary);
 
             var about = UiFactory.Stack(Theme.Surface);
-            UiLayout.AddRow(about, Text(AppInfo.ProductName, 11f, FontStyle.Bold, Theme.Text), new Padding(0, 0, 0, 6));
-            UiLayout.AddRow(about, Text("版本 " + AppInfo.VersionLabel + "    发布日期 " + AppInfo.ReleaseDate + "    作者 " + AppInfo.Author, 9f, FontStyle.Regular, Theme.TextSecondary), Padding.Empty);
+            UiLayout.AddRow(about, Caption(AppInfo.ProductName, 11f, FontStyle.Bold, Theme.Text), new Padding(0, 0, 0, 6));
+            UiLayout.AddRow(about, Caption("版本 " + AppInfo.VersionLabel + "    发布日期 " + AppInfo.ReleaseDate + "    作者 " + AppInfo.Author, 9f, FontStyle.Regular, Theme.TextSecondary), Padding.Empty);
             AddCard("关于", about);
 
             scroll.ViewportSizeChanged += (sender, args) => LayoutPage();
@@ -109,7 +109,7 @@ namespace CysaLin.Views
             return box;
         }
 
-        private static Label Text(string text, float size, FontStyle style, Color color)
+        private static Label Caption(string text, float size, FontStyle style, Color color)
         {
             return new Label { Text = text, AutoSize = true, Font = Theme.UiFont(size, style), ForeColor = color, BackColor = Theme.Surface };
         }
