@@ -8,6 +8,8 @@ using System.Windows.Forms;
 using CysaLin.Services;
 using CysaLin.UI;
 
+#nullable enable
+
 namespace CysaLin.Views;
 
 /// <summary>
