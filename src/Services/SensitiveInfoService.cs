@@ -84,8 +84,8 @@ namespace CysaLin.Services
             {
                 var item = items[i];
                 var extension = Path.GetExtension(item.Path);
-                // A missing path gets "_已清理" appended; an existing one falls back to " (2)", "
-                // (3)" and so on.
+                // A missing path gets "_已清理" appended; an existing one falls back to " (2)",
+                // " (3)" and so on.
                 var outputPath = UniqueOutputPath(Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(item.Path) + "_已清理" + extension));
                 try
                 {

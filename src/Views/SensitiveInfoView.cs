@@ -93,7 +93,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 				AllowDirectories = true,
 				ShowFolderButton = true,
 				AllowedExtensions = SensitiveInfoService.SupportedExtensions,
-				Filter = "支持的文件|*.jpg;*.jpeg;*.jpe;*.jfif;*.png;*.bmp;*.tif;*.tiff;*.pdf;*.docx;*.xlsx;*.pptx",
+				Filter = SensitiveInfoService.SupportedFilter,
 				DialogTitle = "选择文件",
 				Prompt = items.Count == 0 ? "拖放文件到这里" : "继续添加文件",
 				ActionText = "添加文件",
@@ -448,12 +448,12 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 			}
 			// Checked only between input paths, so a single large folder can go past 2000. The
 			// Take below enforces the real cap.
-			if (result.Count >= 2000)
+			if (result.Count >= FileTypePolicy.MaxBatchFiles)
 				break;
 		}
 		// Duplicates are removed before the cap. For example, 2100 hits that include 150 repeats
 		// leave 1950, and all of them are kept.
-		return result.Distinct(StringComparer.OrdinalIgnoreCase).Take(2000);
+		return result.Distinct(StringComparer.OrdinalIgnoreCase).Take(FileTypePolicy.MaxBatchFiles);
 	}
 
 	private async Task RemoveSelectedAsync()
