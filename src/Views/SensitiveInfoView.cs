@@ -173,7 +173,7 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 		{
 			Dock = DockStyle.Top,
 			AllowActivation = true,
-			MinimumSize = new Size(0, UiLayout.Scale(this, 68))
+			MinimumSize = new Size(0, UiLayout.Scale(this, ResourceCardList.LogicalRowHeight))
 		};
 		list.RemoveRequested += (_, row) =>
 		{
