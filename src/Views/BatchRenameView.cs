@@ -47,7 +47,7 @@ namespace CysaLin.Views
                 using (var dialog = new FolderBrowserDialog { Description = "添加文件夹", ShowNewFolderButton = false })
                     if (dialog.ShowDialog(FindForm()) == DialogResult.OK) AddPaths(new[] { dialog.SelectedPath });
             };
-            UiLayout.AddRow(page, dropZone, new Padding(0, 14, 0, 14));
+            UiLayout.AddRow(page, dropZone, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
 
             var patternCard = UiFactory.Card(20);
             var pattern = UiFactory.Stack(Theme.Surface);
@@ -64,7 +64,7 @@ namespace CysaLin.Views
             }
             UiLayout.AddRow(pattern, addButtons, Padding.Empty);
             patternCard.Controls.Add(pattern);
-            UiLayout.AddRow(page, patternCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, patternCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             itemsCard = UiFactory.Card(18);
             var itemsStack = UiFactory.Stack(Theme.Surface);
@@ -74,7 +74,7 @@ namespace CysaLin.Views
             itemList.RemoveRequested += (sender, row) => BeginInvoke(new Action(() => { items.Remove((RenameItem)row.Tag); RefreshPreview(); }));
             UiLayout.AddRow(itemsStack, itemList, Padding.Empty);
             itemsCard.Controls.Add(itemsStack);
-            UiLayout.AddRow(page, itemsCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, itemsCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             status = new Label { AutoSize = false, Font = Theme.UiFont(9f), ForeColor = Theme.TextSecondary, BackColor = Theme.Window, TextAlign = ContentAlignment.MiddleLeft };
             renameButton = new UiButton { Text = "重命名", Tone = ButtonTone.Primary, MinimumSize = new Size(120, 42), Margin = new Padding(10, 0, 0, 0) };

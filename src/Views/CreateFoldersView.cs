@@ -44,7 +44,7 @@ namespace CysaLin.Views
             names.ValueChanged += (sender, args) => RefreshAction();
             AddRow(stack, UiFactory.FieldBlock("文件夹名称", names, Theme.Surface), Padding.Empty);
             card.Controls.Add(stack);
-            AddRow(card, new Padding(0, 14, 0, 14));
+            AddRow(card, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
 
             var actionRow = new BufferedTableLayoutPanel
             {

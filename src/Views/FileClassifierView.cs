@@ -49,7 +49,7 @@ namespace CysaLin.Views
             UiLayout.AddRow(stack, UiFactory.FieldBlock("分类命名方式", method, Theme.Surface), new Padding(0, 0, 0, 18));
             UiLayout.AddRow(stack, RightActions(button), Padding.Empty);
             card.Controls.Add(stack);
-            UiLayout.AddRow(page, card, new Padding(0, 14, 0, 14));
+            UiLayout.AddRow(page, card, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
             UiLayout.AddRow(page, previewHost, Padding.Empty);
             ShowPreviewEmptyState();
             scroll.ViewportSizeChanged += (sender, args) => LayoutPage();
@@ -128,7 +128,7 @@ namespace CysaLin.Views
                     UiLayout.AddRow(stack, list, Padding.Empty);
                 }
                 card.Controls.Add(stack);
-                UiLayout.AddRow(previewHost, card, new Padding(0, 0, 0, 14));
+                UiLayout.AddRow(previewHost, card, new Padding(0, 0, 0, Theme.SectionGap));
                 var status = new Label { Text = plans.Count == 0 ? "没有可整理的文件" : "共 " + plans.Count.ToString() + " 个文件", AutoSize = false, Dock = DockStyle.Fill, Font = Theme.UiFont(9F), ForeColor = Theme.TextSecondary, BackColor = Theme.Window, TextAlign = ContentAlignment.MiddleLeft, Margin = Padding.Empty };
                 var execute = new UiButton { Text = plans.Count > 0 ? "整理 " + plans.Count.ToString() + " 个文件" : "整理文件", Tone = ButtonTone.Primary, Enabled = plans.Count > 0, MinimumSize = new Size(132, 42) };
                 // The handler captures this status label and button; each rebuild makes new ones,

@@ -50,7 +50,7 @@ namespace CysaLin.Views
                 using (var dialog = new FolderBrowserDialog { Description = "添加文件夹", ShowNewFolderButton = false })
                     if (dialog.ShowDialog(FindForm()) == DialogResult.OK) AddPaths(new[] { dialog.SelectedPath });
             };
-            UiLayout.AddRow(page, dropZone, new Padding(0, 14, 0, 14));
+            UiLayout.AddRow(page, dropZone, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
 
             codeCard = UiFactory.Card();
             var codeStack = UiFactory.Stack(Theme.Surface);
@@ -60,7 +60,7 @@ namespace CysaLin.Views
             UiLayout.AddRow(codeStack, codeLabel, new Padding(0, 0, 0, 4));
             UiLayout.AddRow(codeStack, senderLabel, Padding.Empty);
             codeCard.Controls.Add(codeStack);
-            UiLayout.AddRow(page, codeCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, codeCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             filesCard = UiFactory.Card(18);
             var filesStack = UiFactory.Stack(Theme.Surface);
@@ -70,7 +70,7 @@ namespace CysaLin.Views
             fileList.RemoveRequested += (sender, item) => BeginInvoke(new Action(() => { if (session == null) { files.Remove((LanTransferFile)item.Tag); RefreshFiles(); } }));
             UiLayout.AddRow(filesStack, fileList, Padding.Empty);
             filesCard.Controls.Add(filesStack);
-            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             status = new Label { AutoSize = false, Font = Theme.UiFont(9f), ForeColor = Theme.TextSecondary, BackColor = Theme.Window, TextAlign = ContentAlignment.MiddleLeft };
             startButton = new UiButton { Text = "开始发送", Tone = ButtonTone.Primary, MinimumSize = new Size(132, 42) };

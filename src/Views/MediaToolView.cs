@@ -66,18 +66,18 @@ namespace CysaLin.Views
             {
                 var warning = UiFactory.EmptyState("未找到 FFmpeg，请前往“设置”部署 FFmpeg 后再使用此工具。", "\uE7BA");
                 warning.BackColor = Theme.WarningSoft;
-                UiLayout.AddRow(page, warning, new Padding(0, 14, 0, 0));
+                UiLayout.AddRow(page, warning, new Padding(0, Theme.HeaderGap, 0, 0));
             }
 
             bool several = kind == ToolKind.VideoMerge;
             videoZone = NewZone(several, FileTypePolicy.VideoExtensions, FileTypePolicy.VideoFilter, several ? "拖放多个视频到这里" : "拖放视频到这里", several ? "添加视频" : "选择视频");
             videoZone.FilesChosen += async (sender, paths) => await AddAsync(videos, paths, FileTypePolicy.VideoExtensions, several);
-            UiLayout.AddRow(page, videoZone, new Padding(0, 14, 0, 14));
+            UiLayout.AddRow(page, videoZone, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
             if (kind == ToolKind.AudioVideoMerge)
             {
                 audioZone = NewZone(false, FileTypePolicy.AudioExtensions, FileTypePolicy.AudioFilter, "拖放音频到这里", "选择音频");
                 audioZone.FilesChosen += async (sender, paths) => await AddAsync(audios, paths, FileTypePolicy.AudioExtensions, false);
-                UiLayout.AddRow(page, audioZone, new Padding(0, 0, 0, 14));
+                UiLayout.AddRow(page, audioZone, new Padding(0, 0, 0, Theme.SectionGap));
             }
 
             filesCard = UiFactory.Card(18);
@@ -87,7 +87,7 @@ namespace CysaLin.Views
             inputList.RemoveRequested += (sender, item) => BeginInvoke(new Action(() => RemoveInput((string)item.Tag)));
             UiLayout.AddRow(filesStack, inputList, Padding.Empty);
             filesCard.Controls.Add(filesStack);
-            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             var optionsCard = UiFactory.Card(20);
             var options = UiFactory.Stack(Theme.Surface);
@@ -107,7 +107,7 @@ namespace CysaLin.Views
             output = new PathField { PickFolder = true };
             UiLayout.AddRow(options, UiFactory.FieldBlock("输出文件夹", output, Theme.Surface), Padding.Empty);
             optionsCard.Controls.Add(options);
-            UiLayout.AddRow(page, optionsCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, optionsCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             var progressStack = UiFactory.Stack(Theme.Window);
             progressBar = new ProgressBar { Minimum = 0, Maximum = 100, Height = 10, Margin = Padding.Empty };

@@ -48,7 +48,7 @@ namespace CysaLin.Views
 
             dropZone = new DropZone { Multiple = multiple, AllowedExtensions = FileTypePolicy.PdfExtensions, Filter = FileTypePolicy.PdfFilter, DialogTitle = "选择 PDF", Prompt = "拖放 PDF 到这里", ActionText = multiple ? "添加 PDF" : "选择 PDF" };
             dropZone.FilesChosen += (sender, paths) => AddFiles(paths);
-            UiLayout.AddRow(page, dropZone, new Padding(0, 14, 0, 14));
+            UiLayout.AddRow(page, dropZone, new Padding(0, Theme.HeaderGap, 0, Theme.SectionGap));
 
             filesCard = UiFactory.Card(18);
             var filesStack = UiFactory.Stack(Theme.Surface);
@@ -57,14 +57,14 @@ namespace CysaLin.Views
             fileList.RemoveRequested += (sender, item) => BeginInvoke(new Action(() => { if (!busy) { files.Remove((string)item.Tag); RefreshFiles(); } }));
             UiLayout.AddRow(filesStack, fileList, Padding.Empty);
             filesCard.Controls.Add(filesStack);
-            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, filesCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             var optionsCard = UiFactory.Card(20);
             options = UiFactory.Stack(Theme.Surface);
             output = new PathField { PickFolder = true };
             UiLayout.AddRow(options, UiFactory.FieldBlock("输出文件夹", output, Theme.Surface), Padding.Empty);
             optionsCard.Controls.Add(options);
-            UiLayout.AddRow(page, optionsCard, new Padding(0, 0, 0, 14));
+            UiLayout.AddRow(page, optionsCard, new Padding(0, 0, 0, Theme.SectionGap));
 
             status = new Label { AutoSize = false, Font = Theme.UiFont(9f), ForeColor = Theme.TextSecondary, BackColor = Theme.Window, TextAlign = ContentAlignment.MiddleLeft };
             runButton = new UiButton { Text = action, Tone = ButtonTone.Primary, MinimumSize = new Size(120, 42) };

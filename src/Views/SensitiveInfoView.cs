@@ -103,14 +103,14 @@ internal sealed class SensitiveInfoView : UserControl, IBusyView
 			dropZone.FolderRequested += async (_, _) => await BrowseFolderAsync();
 			// A rebuild can happen while busy, so the new drop zone takes the current busy state.
 			dropZone.Enabled = !busy;
-			UiLayout.AddRow(workspace, dropZone, new Padding(0, 14, 0, items.Count == 0 ? 24 : 14));
+			UiLayout.AddRow(workspace, dropZone, new Padding(0, Theme.HeaderGap, 0, items.Count == 0 ? 24 : Theme.SectionGap));
 
 			if (items.Count > 0)
 			{
-				UiLayout.AddRow(workspace, BuildFileCard(), new Padding(0, 0, 0, 14));
-				UiLayout.AddRow(workspace, BuildCategoryCard(), new Padding(0, 0, 0, 14));
-				UiLayout.AddRow(workspace, BuildOutputCard(), new Padding(0, 0, 0, 14));
-				UiLayout.AddRow(workspace, BuildDetailsCard(), new Padding(0, 0, 0, 14));
+				UiLayout.AddRow(workspace, BuildFileCard(), new Padding(0, 0, 0, Theme.SectionGap));
+				UiLayout.AddRow(workspace, BuildCategoryCard(), new Padding(0, 0, 0, Theme.SectionGap));
+				UiLayout.AddRow(workspace, BuildOutputCard(), new Padding(0, 0, 0, Theme.SectionGap));
+				UiLayout.AddRow(workspace, BuildDetailsCard(), new Padding(0, 0, 0, Theme.SectionGap));
 				UiLayout.AddRow(workspace, BuildActions(), new Padding(0, 0, 0, 24));
 			}
 		}

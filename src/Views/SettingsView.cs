@@ -99,7 +99,7 @@ namespace CysaLin.Views
             UiLayout.AddRow(stack, UiFactory.SectionHeader(title), new Padding(0, 0, 0, 14));
             UiLayout.AddRow(stack, content, Padding.Empty);
             card.Controls.Add(stack);
-            UiLayout.AddRow(page, card, new Padding(0, 14, 0, 0));
+            UiLayout.AddRow(page, card, new Padding(0, Theme.SectionGap, 0, 0));
         }
 
         private CheckBox Toggle(string text, bool value, Action<bool> changed)
